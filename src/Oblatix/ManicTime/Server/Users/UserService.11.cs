@@ -1,0 +1,35 @@
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+   /// <summary>
+   /// Users are updated one at a time, each awaited before the next, and the same token is passed
+   /// to every lookup.
+   /// </summary>
+   public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users,
+      CancellationToken cancellationToken = default)
+   {
+      using var _ = Profiler.Task();
+      foreach (var user in users)
+      {
+         await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+      }
+   }
+}
+
+public static class UserServiceExtensions
+{
+   public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService,
+      ServerUser user, int currentUserId, CancellationToken cancellationToken = default)
+   {
+      var result =
+         await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken)
+            .ConfigureAwait(false);
+      // Single throws unless the batch result holds exactly one entry for the one user passed in.
+      return result.Single().Value;
+   }
+}

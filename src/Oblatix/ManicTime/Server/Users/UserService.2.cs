@@ -1,0 +1,295 @@
+using Autofac;
+using Autofac.Core;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Cache;
+using Oblatix.ManicTime.Server.Data.LiteDb;
+using Oblatix.ManicTime.Server.HardwareId;
+using Oblatix.ManicTime.Server.Interfaces.Services;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.SummaryReport.Teams;
+using Oblatix.ManicTime.Server.LicenseService;
+using Oblatix.ManicTime.Server.Mailing;
+using Oblatix.ManicTime.Server.Mailing.SummaryReportMail.SingleUser.Daily;
+using Oblatix.ManicTime.Server.PasswordReset.Cleaning;
+using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work.PersonalReports;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Settings.SystemLevel;
+using Oblatix.ManicTime.Server.SystemInfo;
+using Oblatix.ManicTime.Server.UserAuthentication.NameResolver;
+using MailKit.Net.Smtp;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using MimeKit;
+using System.Collections;
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.ProductivityAndCategoryData;
+using Oblatix.ManicTime.Shared.Firebase;
+using Oblatix.ManicTime.Shared.Http;
+using Oblatix.ManicTime.Shared.Retention;
+using Microsoft.Data.SqlClient;
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Interfaces.Mornings;
+using Oblatix.ManicTime.Server.Interfaces.Timelines;
+using Oblatix.ManicTime.Server.ProductivityAndCategoryData.Assignments;
+using Oblatix.ManicTime.Server.Settings.Groups;
+using Oblatix.ManicTime.Server.SqlScripts;
+using Oblatix.ManicTime.Server.UserAuthentication;
+using Oblatix.ManicTime.Server.UserAuthentication.DataContext;
+using Oblatix.ManicTime.Server.UserAuthentication.DataContext.UserSettings;
+using Oblatix.ManicTime.Server.VacationReminders;
+using Oblatix.ManicTime.Shared.Extensions;
+using Microsoft.AspNetCore.Http;
+using ServerException = Oblatix.ManicTime.Server.ServerException;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    public partial class UserService : IUserService
+    {
+       
+
+        /// <summary>
+        /// The user is reloaded by username after the password change so the caller gets the stored
+        /// state rather than the passed-in object.
+        /// </summary>
+        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+        {
+            
+            await ChangeUserPasswordAsync(manicTimeUser, userPasswordSql, cancellationToken);
+
+            var user = await LoadUserAsync(manicTimeUser.Username, cancellationToken);
+
+           
+
+            return user;
+        }
+
+        /// <summary>
+        /// Differs from ResetPasswordAsync only in the SQL it runs; the user is reloaded afterwards
+        /// in the same way.
+        /// </summary>
+        public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser,  CancellationToken cancellationToken)
+        {
+            
+            await ChangeUserPasswordAsync(manicTimeUser, userPasswordHardSql, cancellationToken);
+
+            var user = await LoadUserAsync(manicTimeUser.Username, cancellationToken);
+
+           
+
+            return user;
+        }
+
+        public async Task ChangeUserEmailAsync(int userId, string email,  CancellationToken cancellationToken)
+        {
+            
+            await _userRepository.SetUserEmailAsync(userId, email, cancellationToken);
+
+           
+        }
+
+        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
+        {
+            
+
+            await _expiredPasswordResetsCleaner.RemoveAllExpiredPasswordResetsAsync(cancellationToken);
+        }
+
+        public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
+        {
+            
+            await _userRepository.SetMailErrorMessageAsync(userId, mailError, cancellationToken);
+
+        }
+
+        [SupportedOSPlatform("windows")]
+        private async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
+        {
+           
+
+            // Job title and department come from Active Directory by username, so this is limited
+            // to Windows.
+            var (jobTitle, department) = await _userAccountDataReader.GetAdJobTitleAndDepartment(user.Username, cancellationToken);
+            
+            // Department is passed before job title, the reverse of the order in which they were
+            // read.
+            user.UpdateNames(department, jobTitle, cancellationToken);
+
+        }
+
+        #region Remove all references
+
+        /// <summary>
+        /// Work-time settings are deleted before timelines, since the settings records are built
+        /// against the timeline repository.
+        /// </summary>
+        private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
+        {
+            using var _ = this._logger.LogTrace();
+            
+            await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken);
+            
+            await DeleteUserTimelinesAsync(user.UserId, cancellationToken);
+            
+        }
+
+        private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
+        {
+            using var _ = this._logger.LogTrace("Delete Custom work time settings for user id: {0}", userId);
+            // The Any check skips building and sending an empty delete batch when the user owns no
+            // settings; the source is then read a second time to collect them.
+            if (await _customWorkTimeSettingsReader.ReadAsync(cancellationToken).AnyAsync(a => a.OwnerId == userId, cancellationToken))
+            {
+                List<CustomWorkTimeSettings> customWorkTimeSettings = await _customWorkTimeSettingsReader.ReadAsync(cancellationToken).Where(a => a.OwnerId == userId).ToListAsync(cancellationToken);
+
+                var dbRecords = customWorkTimeSettings.Select(a => new CustomWorkTimeSettingsDB(a, _timelineRepository)).ToList();
+
+                await _customWorkTimeSettingsRepository.DeleteCustomWorkTimeSettingsAsync(new ReadOnlyWorkList<CustomWorkTimeSettingsDB>(dbRecords.ToList()), cancellationToken);
+
+               
+            }
+        }
+
+        private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
+        {
+            using var _ = this._logger.LogTrace("Delete user '{0}' timelines", userId);
+            // Same pattern as for work-time settings: nothing is deleted, and the repository is
+            // not called, when the user owns no timelines.
+            if (await _timelineReader.ReadAsync(cancellationToken).AnyAsync(a => a.OwnerId == userId, cancellationToken))
+            {
+                List<Timeline> deletedTimelines = await _timelineReader.ReadAsync(cancellationToken).Where(a => a.OwnerId == userId).ToListAsync(cancellationToken);
+
+                var dbRecords = deletedTimelines.Select(a =>
+                    new TimelineDB(a, _timelineRepository, _assignmentBase)).ToList();
+
+
+                await _timelineRepository.DeleteTimelinesAsync(new ReadOnlyWorkList<TimelineDB>(dbRecords), cancellationToken);
+            }
+        }
+
+        #endregion
+
+
+
+        public IUserSource CreateUserSource(string username, string displayName = null, string password = null, string token = null, string cookieSecret = null, string lockSecret = null,  string passwordResetSecret = null)
+        {
+            return new ManicTimeUser(username, displayName, password, token, cookieSecret, lockSecret, passwordResetSecret);
+        }
+
+        /// <summary>
+        /// Deactivation deletes the user's custom work-time settings and timelines, then refreshes
+        /// the cached license user count; the same ServerUser instance is returned.
+        /// </summary>
+        public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
+        {
+            await RemoveAllUserReferencesAsync(serverUser, cancellationToken);
+            
+            // The cached count is refreshed after the deletions so later license checks see the
+            // change.
+            await _licenseCountCacheUpdater.UpdateUsersCountAsync(cancellationToken);
+
+           
+
+            return serverUser;
+        }
+
+        public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
+        {
+           
+
+            int? maxUsersCount;
+
+            // With no license type set there is nothing to check against, so the count is treated
+            // as within the limit.
+            if (!_applicationSettingsManager.LicenseType.HasValue)
+            {
+                return true;
+            }
+
+            // Trial installations take their limit from the configuration, keyed by the configured
+            // hardware key or, when that is null, the detected hardware id; other license types
+            // read it from the stored license.
+            if (_applicationSettingsManager.LicenseType == LicenseType.TrialUser)
+            {
+                maxUsersCount = _configuration.AllowedUsers(_applicationSettingsManager.Config.HardwareKey ?? _applicationSettingsManager.HardwareId);
+            }
+            else
+            {
+                var license = await _licenseReader.GetLicenseAsync(cancellationToken);
+                maxUsersCount = license?.UserCount;
+            }
+            
+
+            // A null limit, whether from a missing license or a license without a user count,
+            // means unlimited users.
+            if(maxUsersCount == null)
+                return true;
+
+            var activeUsers = await _userReader.GetUsersAsync(cancellationToken);
+
+            // Administrator accounts never count toward the limit; the check is strict, so with a
+            // limit of 5 and 5 non-administrator users it returns false, meaning no further user
+            // can be added.
+            return 
+                activeUsers.Count(a => a.UserType != "Administrator") < maxUsersCount;
+        }
+
+        public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)
+        {
+            
+            // Teams, assignments and annual leaves are read once for the whole batch, so the cost
+            // does not grow with the number of users asked about.
+            var groupLoader = GroupOperationLoader.Create(_groupFilter, _groupOperationsReader);
+
+            var teams = await _teamReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
+
+            var assignments = await _assignmentReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
+
+            var annualLeaves = await _annualLeavesReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
+
+            var usersOperationBuilder = new UsersAllowedOperationsBuilder(currentUserId, groupLoader, teams, annualLeaves, assignments);
+
+            // Keys are user ids, so a duplicate user id in the input throws rather than being
+            // merged.
+            var usersOperation = users.ToDictionary(
+                a => a.UserId,
+                a => usersOperationBuilder.GetAllowedOperations(a));
+
+            return usersOperation;
+        }
+
+        public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken = default)
+        {
+            
+
+            var groupLoader = GroupOperationLoader.Create(_groupFilter, _groupOperationsReader);
+            var teams = await _teamReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
+
+            var allUsers = await _userReader.GetUsersAsync(cancellationToken);
+            
+            // Only the single permission check needs the full user list, so annual leaves and
+            // assignments are passed empty here; any operation that depends on them is judged
+            // without that data, unlike in GetAllowedOperationsAsync.
+            var uao = new UsersAllowedOperationsBuilder(currentUserId, groupLoader, teams, new AnnualLeave[] { }, new Assignment[] { });
+
+            // Users are loaded before asking for operations so the builder can relate the target
+            // user to everyone else.
+            uao.LoadUsers(allUsers);
+
+            var operations = uao.GetAllowedOperations(user);
+
+            return operations.Contains(serverUserOperation);
+        }
+    }
+}
