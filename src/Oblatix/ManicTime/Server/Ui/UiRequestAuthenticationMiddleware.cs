@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Mediator;

@@ -1,0 +1,8 @@
+/// <summary>
+/// How SettingsCrypto writes bytes as text.
+/// </summary>
+internal enum EncodingFormat
+{
+    Hex,
+    Base32
+}
