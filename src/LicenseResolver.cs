@@ -41,4 +41,19 @@ internal class LicenseResolver
 			? null
 			: new LicenseData(license, check);
 	}
+
+	/// <summary>
+	/// Resolve, with null instead of any failure.
+	/// </summary>
+	public LicenseData ReadSafe()
+	{
+		try
+		{
+			return Resolve();
+		}
+		catch (Exception)
+		{
+			return null;
+		}
+	}
 }

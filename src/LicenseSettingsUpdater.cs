@@ -22,7 +22,7 @@ internal class LicenseSettingsUpdater
     public async Task UpdateLicenseAsync(LicenseHolder holder, CancellationToken cancellationToken = default)
     {
         // Only registered holders are checked; other kinds are written without a terms lookup.
-        if (holder.Kind == LicenseHolderKind.Registered)
+        if (holder.Kind == LicenseKind.Licensed)
         {
             var terms = _licenseDataProvider.FindTerms(holder.Name, holder.Email);
             if (terms == null)

@@ -56,7 +56,9 @@ public static class Program
         builder.Register(_ => new LiteDatabase(Path.Combine(dataDir, "Server.db"))).SingleInstance();
         builder.RegisterType<GlobalAppSettings>().SingleInstance();
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        builder.RegisterModule<SettingsModule>();
         builder.RegisterModule<ManicTimeAuthenticationModule>();
+        builder.RegisterType<LicenseDataProvider>().SingleInstance();
         builder.RegisterType<RequestTypeCache>().SingleInstance();
         builder.RegisterActiveDirectory();
         return builder.Build();
