@@ -6,8 +6,26 @@ using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Server.Cache;
+using Oblatix.ManicTime.Server.Data.LiteDb;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.ProductivityAndCategoryData.Assignments;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Settings.Groups;
+using Oblatix.ManicTime.Server.Settings.SystemLevel;
+using Oblatix.ManicTime.Server.Teams;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
 
 /// <summary>
 /// Starts the server: one Autofac container holds the server's classes, and the web host resolves
@@ -60,6 +78,13 @@ public static class Program
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         builder.RegisterType<LicenseDataProvider>().SingleInstance();
         builder.RegisterType<RequestTypeCache>().SingleInstance();
+        builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+        builder.RegisterTypes(typeof(UserService), typeof(UserDatabase), typeof(ServerRoleDatabase), typeof(TeamDatabase), typeof(TeamMembersChecker),
+                typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase), typeof(WindowsUserFinder), typeof(TimelineService),
+                typeof(ScreenshotsDiagnosticsService), typeof(MultitenancySettings), typeof(NotificationService), typeof(TagCombinationListDatabase),
+                typeof(AssignmentUpdaterFactory), typeof(AssignmentReader), typeof(ApplicationSettingsManager), typeof(GroupFilter),
+                typeof(GroupOperationsReader), typeof(LicenseCountCacheUpdater), typeof(VisibleUsersChecker))
+            .AsSelf().AsImplementedInterfaces().SingleInstance();
         builder.RegisterActiveDirectory();
         return builder.Build();
     }

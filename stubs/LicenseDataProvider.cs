@@ -1,12 +1,17 @@
-// Stand-in for the licence service, which is not part of this source: it knows no licence, so every
-// check refuses.
+// Stand-in for the licence service, which is not part of this source: it knows no licence and grants
+// no trial seat, so every check refuses.
 
 /// <summary>
 /// Looks up licence terms for a registered holder; this stand-in finds none.
 /// </summary>
-internal class LicenseDataProvider
+public class LicenseDataProvider
 {
-    public LicenseTerms Validate(string name, string email) => null;
+    internal LicenseTerms Validate(string name, string email) => null;
 
-    public LicenseTerms FindTerms(string name, string email) => null;
+    internal LicenseTerms FindTerms(string name, string email) => null;
+
+    /// <summary>
+    /// The users a trial registered to the hardware key may have: none.
+    /// </summary>
+    public int AllowedUsers(string hardwareKey) => 0;
 }

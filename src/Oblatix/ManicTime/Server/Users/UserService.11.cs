@@ -6,19 +6,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-   /// <summary>
-   /// Users are updated one at a time, each awaited before the next, and the same token is passed
-   /// to every lookup.
-   /// </summary>
-   public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users,
-      CancellationToken cancellationToken = default)
-   {
-      using var _ = Profiler.Task();
-      foreach (var user in users)
-      {
-         await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
-      }
-   }
 }
 
 public static class UserServiceExtensions

@@ -59,124 +59,7 @@ namespace Oblatix.ManicTime.Server.Users
     {
        
 
-        /// <summary>
-        /// The user is reloaded by username after the password change so the caller gets the stored
-        /// state rather than the passed-in object.
-        /// </summary>
-        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            
-            await ChangeUserPasswordAsync(manicTimeUser, userPasswordSql, cancellationToken);
-
-            var user = await LoadUserAsync(manicTimeUser.Username, cancellationToken);
-
-           
-
-            return user;
-        }
-
-        /// <summary>
-        /// Differs from ResetPasswordAsync only in the SQL it runs; the user is reloaded afterwards
-        /// in the same way.
-        /// </summary>
-        public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser,  CancellationToken cancellationToken)
-        {
-            
-            await ChangeUserPasswordAsync(manicTimeUser, userPasswordHardSql, cancellationToken);
-
-            var user = await LoadUserAsync(manicTimeUser.Username, cancellationToken);
-
-           
-
-            return user;
-        }
-
-        public async Task ChangeUserEmailAsync(int userId, string email,  CancellationToken cancellationToken)
-        {
-            
-            await _userRepository.SetUserEmailAsync(userId, email, cancellationToken);
-
-           
-        }
-
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-        {
-            
-
-            await _expiredPasswordResetsCleaner.RemoveAllExpiredPasswordResetsAsync(cancellationToken);
-        }
-
-        public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-        {
-            
-            await _userRepository.SetMailErrorMessageAsync(userId, mailError, cancellationToken);
-
-        }
-
-        [SupportedOSPlatform("windows")]
-        private async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
-        {
-           
-
-            // Job title and department come from Active Directory by username, so this is limited
-            // to Windows.
-            var (jobTitle, department) = await _userAccountDataReader.GetAdJobTitleAndDepartment(user.Username, cancellationToken);
-            
-            // Department is passed before job title, the reverse of the order in which they were
-            // read.
-            user.UpdateNames(department, jobTitle, cancellationToken);
-
-        }
-
         #region Remove all references
-
-        /// <summary>
-        /// Work-time settings are deleted before timelines, since the settings records are built
-        /// against the timeline repository.
-        /// </summary>
-        private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
-        {
-            using var _ = this._logger.LogTrace();
-            
-            await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken);
-            
-            await DeleteUserTimelinesAsync(user.UserId, cancellationToken);
-            
-        }
-
-        private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
-        {
-            using var _ = this._logger.LogTrace("Delete Custom work time settings for user id: {0}", userId);
-            // The Any check skips building and sending an empty delete batch when the user owns no
-            // settings; the source is then read a second time to collect them.
-            if (await _customWorkTimeSettingsReader.ReadAsync(cancellationToken).AnyAsync(a => a.OwnerId == userId, cancellationToken))
-            {
-                List<CustomWorkTimeSettings> customWorkTimeSettings = await _customWorkTimeSettingsReader.ReadAsync(cancellationToken).Where(a => a.OwnerId == userId).ToListAsync(cancellationToken);
-
-                var dbRecords = customWorkTimeSettings.Select(a => new CustomWorkTimeSettingsDB(a, _timelineRepository)).ToList();
-
-                await _customWorkTimeSettingsRepository.DeleteCustomWorkTimeSettingsAsync(new ReadOnlyWorkList<CustomWorkTimeSettingsDB>(dbRecords.ToList()), cancellationToken);
-
-               
-            }
-        }
-
-        private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-        {
-            using var _ = this._logger.LogTrace("Delete user '{0}' timelines", userId);
-            // Same pattern as for work-time settings: nothing is deleted, and the repository is
-            // not called, when the user owns no timelines.
-            if (await _timelineReader.ReadAsync(cancellationToken).AnyAsync(a => a.OwnerId == userId, cancellationToken))
-            {
-                List<Timeline> deletedTimelines = await _timelineReader.ReadAsync(cancellationToken).Where(a => a.OwnerId == userId).ToListAsync(cancellationToken);
-
-                var dbRecords = deletedTimelines.Select(a =>
-                    new TimelineDB(a, _timelineRepository, _assignmentBase)).ToList();
-
-
-                await _timelineRepository.DeleteTimelinesAsync(new ReadOnlyWorkList<TimelineDB>(dbRecords), cancellationToken);
-            }
-        }
 
         #endregion
 
@@ -193,7 +76,7 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
         {
-            await RemoveAllUserReferencesAsync(serverUser, cancellationToken);
+            await RemoveAllUserReferences(serverUser, cancellationToken);
             
             // The cached count is refreshed after the deletions so later license checks see the
             // change.
@@ -226,7 +109,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
             else
             {
-                var license = await _licenseReader.GetLicenseAsync(cancellationToken);
+                var license = _licenseReader.ReadSafe();
                 maxUsersCount = license?.UserCount;
             }
             
@@ -236,7 +119,7 @@ namespace Oblatix.ManicTime.Server.Users
             if(maxUsersCount == null)
                 return true;
 
-            var activeUsers = await _userReader.GetUsersAsync(cancellationToken);
+            var activeUsers = await _userDatabase.GetUsersAsync(cancellationToken);
 
             // Administrator accounts never count toward the limit; the check is strict, so with a
             // limit of 5 and 5 non-administrator users it returns false, meaning no further user
@@ -252,11 +135,11 @@ namespace Oblatix.ManicTime.Server.Users
             // does not grow with the number of users asked about.
             var groupLoader = GroupOperationLoader.Create(_groupFilter, _groupOperationsReader);
 
-            var teams = await _teamReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
+            var teams = await _teamDatabase.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
 
             var assignments = await _assignmentReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
 
-            var annualLeaves = await _annualLeavesReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
+            var annualLeaves = await _annualLeaveDatabase.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
 
             var usersOperationBuilder = new UsersAllowedOperationsBuilder(currentUserId, groupLoader, teams, annualLeaves, assignments);
 
@@ -274,9 +157,9 @@ namespace Oblatix.ManicTime.Server.Users
             
 
             var groupLoader = GroupOperationLoader.Create(_groupFilter, _groupOperationsReader);
-            var teams = await _teamReader.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
+            var teams = await _teamDatabase.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
 
-            var allUsers = await _userReader.GetUsersAsync(cancellationToken);
+            var allUsers = await _userDatabase.GetUsersAsync(cancellationToken);
             
             // Only the single permission check needs the full user list, so annual leaves and
             // assignments are passed empty here; any operation that depends on them is judged

@@ -52,7 +52,25 @@ public partial class UserService : IUserService
             serverUser = serverUser.Archive();
         }
 
-        return await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
+        serverUser = await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
+        return await AddNewUserDataAsync(serverUser, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The new user's timeline, leave types, paid leave, tag list, first-user roles and notice.
+    /// </summary>
+    private async Task<ServerUser> AddNewUserDataAsync(ServerUser user, CancellationToken cancellationToken)
+    {
+        await _timelineService.EnsureUserTimelineAsync(user.UserId, cancellationToken);
+        await _leaveTypeDatabase.AddDefaultLeaveTypes(user.UserId, cancellationToken);
+        await _annualLeaveDatabase.EnsurePaidLeaveYearAllowanceAsync(user.UserId, cancellationToken);
+        await _tagCombinationListDatabase.AddDefaultListAsync(user.UserId, cancellationToken);
+        // Runs after the row is created, so the count can include the new user. See AddUserIfFirst
+        // for how the result is interpreted.
+        await AddUserIfFirst(user.UserId, cancellationToken);
+        await _notificationService.UserCreatedAsync(user, cancellationToken);
+
+        return user;
     }
 
     public async Task<ServerUser?> DeactivateUserAsync(ServerUser serverUser, CancellationToken cancellationToken)

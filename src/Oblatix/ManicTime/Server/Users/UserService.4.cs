@@ -36,7 +36,7 @@ public partial class UserService : IUserService
             // The user is saved as deleted before the cleanup runs, so a failure during cleanup
             // still leaves the user marked deleted.
             user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
-            await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+            await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -84,6 +84,6 @@ public partial class UserService: IUserService
             .ConfigureAwait(false);
 
         foreach (var user in users.Where(a => a.Deleted))
-            await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+            await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
     }    
 }

@@ -20,7 +20,7 @@ public partial class UserService: IUserService {
         // scope. The team, work time, screenshot, settings and assignment cleanup below runs after
         // that scope is disposed.
         using(_userContextScopeFactory.Create(userContext)) {
-            await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await DeleteTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
             await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
             await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken);
             await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
@@ -55,7 +55,7 @@ public partial class UserService: IUserService {
             }
         }
 
-        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await RemoveUserFromWorkTimeCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync($"{user.UserId}", cancellationToken).ConfigureAwait(false);
 

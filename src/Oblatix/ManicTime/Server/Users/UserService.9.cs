@@ -25,7 +25,7 @@ public partial class UserService : IUserService
         foreach ((string _, ServerUser[] groupUsers) in duplicateUsernamesOfActiveUsers)
         {
             // Windows matching is used only when the current settings select Windows sign-in.
-            ServerUser windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
+            WindowsUser windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
                 ? _windowsUserFinder.Find(groupUsers[0].Username)
                 : null;
 

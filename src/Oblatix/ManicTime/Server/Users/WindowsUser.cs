@@ -20,6 +20,11 @@ public class WindowsUser : IUserSource
    public string UserType => "Windows";
    public string UserKey { get; }
    public string Username { get; }
+   public string? SamAccountName { get; init; }
+   public string? GivenName { get; init; }
+   public string? Surname { get; init; }
+   public string? DisplayName { get; init; }
+   public string? EmailAddress { get; init; }
 
    public WindowsUser(string securityId, string username, Func<string, CancellationToken, Task<string?>>? getDisplayNameBySidAsync = null)
    {
@@ -60,6 +65,6 @@ public class WindowsUser : IUserSource
          displayName = await _getDisplayNameBySidAsync(UserKey, cts.Token);
       }
 
-      return new UserDetails {DisplayName = displayName};
+      return new UserDetails {Name = displayName};
    }
 }

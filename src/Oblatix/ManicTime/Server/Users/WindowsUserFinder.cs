@@ -10,8 +10,53 @@ using Oblatix.ManicTime.Shared.Windows;
 
 namespace Oblatix.ManicTime.Server.Users;
 
-public class WindowsUserFinder : IWindowsUserFinder
+public class WindowsUserFinder(IConfiguration configuration) : IWindowsUserFinder
 {
+   public string AdDomain => configuration["ActiveDirectory:Domain"];
+
+   /// <summary>
+   /// One directory search per context for all names; a name without a match gives null, in the
+   /// order of the names.
+   /// </summary>
+   [SupportedOSPlatform("windows")]
+   public Task<WindowsUser?[]> GetFilteredUsersByUsernamesBatched(ISet<string> usernames, CancellationToken cancellationToken)
+   {
+      return Task.Run(() =>
+      {
+         var samAccountNames = usernames.Select(u => u.Split('\\').Last()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+         var found = FindPrincipals(samAccountNames.Contains).ToArray();
+         return samAccountNames.Select(name => found.FirstOrDefault(u => name.Equals(u.SamAccountName, StringComparison.OrdinalIgnoreCase))).ToArray();
+      }, cancellationToken);
+   }
+
+   /// <summary>
+   /// Every account, local or in the domain, whose account name is the name after the domain.
+   /// </summary>
+   [SupportedOSPlatform("windows")]
+   public Task<WindowsUser[]> GetAllWindowsUsers(string username, CancellationToken cancellationToken)
+   {
+      var samAccountName = username.Split('\\').Last();
+      return Task.Run(() => FindPrincipals(name => name.Equals(samAccountName, StringComparison.OrdinalIgnoreCase)).ToArray(), cancellationToken);
+   }
+
+   [SupportedOSPlatform("windows")]
+   private IEnumerable<WindowsUser> FindPrincipals(Func<string, bool> isWanted)
+   {
+      foreach (var contextType in new[] {ContextType.Machine, ContextType.Domain})
+      {
+         using var context = new PrincipalContext(contextType);
+         using var searcher = new PrincipalSearcher(new UserPrincipal(context));
+         foreach (var principal in searcher.FindAll().OfType<UserPrincipal>().Where(p => p.SamAccountName != null && isWanted(p.SamAccountName)))
+         {
+            yield return new WindowsUser(principal.Sid.ToString(), principal.Context.Name + "\\" + principal.SamAccountName)
+            {
+               SamAccountName = principal.SamAccountName, GivenName = principal.GivenName, Surname = principal.Surname,
+               DisplayName = principal.DisplayName, EmailAddress = principal.EmailAddress
+            };
+         }
+      }
+   }
+
    [SupportedOSPlatform("windows")]
    public WindowsUser? Find(string username)
    {

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.LicenseService;
+
+public enum LicenseType
+{
+   TrialUser,
+   Licensed
+}
