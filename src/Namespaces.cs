@@ -31,7 +31,6 @@ namespace Oblatix.ManicTime.Shared.Exceptions { }
 namespace Oblatix.ManicTime.Shared.Extensions { }
 namespace Oblatix.ManicTime.Shared.Firebase { }
 namespace Oblatix.ManicTime.Shared.Groups { }
-namespace Oblatix.ManicTime.Shared.Http { }
 namespace Oblatix.ManicTime.Shared.Licensing { }
 namespace Oblatix.ManicTime.Shared.Local { }
 namespace Oblatix.ManicTime.Shared.Mails { }

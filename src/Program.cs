@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using LiteDB;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authorization;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
@@ -49,13 +51,17 @@ public static class Program
         builder.Services.AddControllers().AddApplicationPart(typeof(Program).Assembly).AddNewtonsoftJson();
         builder.Services.AddApplicationInsightsTelemetry();
         builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("AppInsightsSampling"));
-        builder.Services.AddAuthentication();
+        builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
+        builder.Services.AddAuthorization(options =>
+            options.DefaultPolicy = new AuthorizationPolicyBuilder(BasicAuthenticationHandler.SchemeName).RequireAuthenticatedUser().Build());
 
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(container.Dispose);
         app.UseRouting();
         app.UseAuthentication();
         app.UseUi();
+        app.UseMiddleware<UserContextMiddleware>();
         app.UseAuthorization();
         app.ConfigureAppInsights();
         app.MapControllers();

@@ -21,6 +21,7 @@ public class DataProtectionTests
             Assert.Equal(Path.GetFileNameWithoutExtension(key), "key-" + Assert.Single(repository.GetAllElements()).Attribute("id")!.Value);
         }
         Assert.Equal([key], KeyFiles(dataDir));
+        Directory.Delete(dataDir, true);
     }
 
     [Fact]

@@ -14,18 +14,21 @@ public sealed class TestServer : IAsyncDisposable
     public HttpClient Client { get; }
     public ILifetimeScope Container => App.Services.GetRequiredService<ILifetimeScope>();
 
-    private TestServer(string dataDir, string[] settings)
+    private readonly bool _ownsDataDir;
+
+    private TestServer(string dataDir, string[] settings, bool ownsDataDir)
     {
         DataDir = dataDir;
+        _ownsDataDir = ownsDataDir;
         App = Program.BuildApp(["--urls", "http://127.0.0.1:0", "--DataDir", dataDir, "--Logging:LogLevel:Default", "Warning", .. settings]);
         App.StartAsync().GetAwaiter().GetResult();
         var address = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Client = new HttpClient { BaseAddress = new Uri(address) };
     }
 
-    public static TestServer Start(params string[] settings) => StartIn(NewDataDir(), settings);
+    public static TestServer Start(params string[] settings) => new(NewDataDir(), settings, true);
 
-    public static TestServer StartIn(string dataDir, params string[] settings) => new(dataDir, settings);
+    public static TestServer StartIn(string dataDir, params string[] settings) => new(dataDir, settings, false);
 
     public static string NewDataDir() => Directory.CreateTempSubdirectory("server-tests-").FullName;
 
@@ -36,5 +39,7 @@ public sealed class TestServer : IAsyncDisposable
         Client.Dispose();
         await App.StopAsync();
         await App.DisposeAsync();
+        if (_ownsDataDir)
+            Directory.Delete(DataDir, true);
     }
 }

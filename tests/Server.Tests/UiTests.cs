@@ -1,10 +1,19 @@
 using System.Runtime.CompilerServices;
 using System.Text;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.Ui;
 using Oblatix.ManicTime.Server.SharedReports;
 using Oblatix.ManicTime.Server.UserDataMoving.Target;
 
 namespace Server.Tests;
+
+[UiRequest(UiRequestAccess.Authenticated)]
+public class SignedInUiRequest;
+
+[UiRequest]
+public class OpenUiRequest;
 
 public class UiTests
 {
@@ -13,6 +22,28 @@ public class UiTests
         yield return new { Name = "a", Count = 1 };
         await Task.Delay(delayBeforeSecond, cancellationToken);
         yield return new { Name = "b", Count = 2 };
+    }
+
+    [Fact]
+    public async Task UiRequestsAuthenticateOnlyWhenTheirTypeAsksForIt()
+    {
+        await using var server = TestServer.Start();
+        await Users.CreateUnlockedAsync(server, "ann@example.com");
+        using var scope = server.App.Services.CreateScope();
+        async Task<bool> IsAuthenticated(string requestName)
+        {
+            var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            context.Request.RouteValues = new RouteValueDictionary { ["controller"] = "UiRequests", ["action"] = "Post", ["requestName"] = requestName };
+            context.Request.Headers.Authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("ann@example.com:" + Users.Password));
+            var passedOn = false;
+            await new UiRequestAuthenticationMiddleware(_ => Task.FromResult(passedOn = true)).Invoke(context);
+            Assert.True(passedOn);
+            return context.User.Identity?.IsAuthenticated == true;
+        }
+
+        Assert.True(await IsAuthenticated("signedInUiRequest"));
+        Assert.False(await IsAuthenticated(nameof(OpenUiRequest)));
+        Assert.False(await IsAuthenticated("Unknown"));
     }
 
     [Fact]
