@@ -36,7 +36,11 @@ public class UiTests
             context.Request.RouteValues = new RouteValueDictionary { ["controller"] = "UiRequests", ["action"] = "Post", ["requestName"] = requestName };
             context.Request.Headers.Authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("ann@example.com:" + Users.Password));
             var passedOn = false;
-            await new UiRequestAuthenticationMiddleware(_ => Task.FromResult(passedOn = true)).Invoke(context);
+            await new UiRequestAuthenticationMiddleware(_ =>
+            {
+                passedOn = true;
+                return Task.CompletedTask;
+            }).Invoke(context);
             Assert.True(passedOn);
             return context.User.Identity?.IsAuthenticated == true;
         }
