@@ -137,6 +137,7 @@ public class UserServiceTests
 
         await service.DeactivateAsync(ann, default);
         Assert.Empty(await server.Resolve<ITimelineService>().GetTimelinesAsync(default));
+        Assert.Empty(await server.Resolve<IUserDatabase>().GetAllUsersAsync(default));
         Assert.Equal(0, server.Resolve<GlobalAppSettings>().GetSnapshotForGlobalScope().Get<int>("LicenseUsersCount"));
     }
 

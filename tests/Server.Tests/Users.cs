@@ -19,8 +19,11 @@ public static class Users
     public static ManicTimeUser Unlocking(string email, string storedLockSecret, string password = Password) =>
         new(email, null, password, LockSecretHasher.Encode("token"), LockSecretHasher.Encode("cookie"), LockSecretHasher.HashLockSecret(storedLockSecret));
 
-    public static Task<ServerUser> CreateAsync(TestServer server, string email) =>
-        server.Resolve<UserService>().CreateUserAsync(new ManicTimeUser(email, lockSecret: "lock"), default);
+    public static Task<ServerUser> CreateAsync(TestServer server, string email)
+    {
+        var service = server.Resolve<UserService>();
+        return service.CreateUserAsync(service.CreateUserSource(email, lockSecret: "lock"), default);
+    }
 
     public static async Task<ServerUser> CreateUnlockedAsync(TestServer server, string email)
     {

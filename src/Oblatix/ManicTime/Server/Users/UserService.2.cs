@@ -71,8 +71,8 @@ namespace Oblatix.ManicTime.Server.Users
         }
 
         /// <summary>
-        /// Deactivation deletes the user's custom work-time settings and timelines, then refreshes
-        /// the cached license user count; the same ServerUser instance is returned.
+        /// Deactivation removes everything the user owns, the stored row last, then refreshes the
+        /// cached license user count; the same ServerUser instance is returned.
         /// </summary>
         public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
         {
