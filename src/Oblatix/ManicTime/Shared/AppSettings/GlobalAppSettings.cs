@@ -10,7 +10,9 @@ namespace Oblatix.ManicTime.Shared.AppSettings;
 /// </summary>
 public class GlobalAppSettings(LiteDatabase database, IConfiguration configuration)
 {
+   private readonly LiteDatabase _database = database;
    private readonly ILiteCollection<StoredSetting> _settings = database.GetCollection<StoredSetting>("settings");
+   private readonly Lazy<string> _dataDir = new(() => configuration["DataDir"] ?? throw new InvalidOperationException("DataDir is not set."));
 
    /// <summary>
    /// Without scopes, the scopes of the current user context; reads fall back to the global scope
@@ -99,9 +101,6 @@ public class GlobalAppSettings(LiteDatabase database, IConfiguration configurati
       // Changes not committed are dropped.
       public void Dispose() => _changes.Clear();
    }
-
-   private readonly LiteDatabase _database = database;
-   private readonly Lazy<string> _dataDir = new(() => configuration["DataDir"] ?? throw new InvalidOperationException("DataDir is not set."));
 
    private class StoredSetting
    {
