@@ -13,8 +13,8 @@ public class AppInsightsTests
         public void Process(ITelemetry item) => Items.Add(item);
     }
 
-    private static bool HasSamplingProcessor(TestServer server) => server.Resolve<TelemetryConfiguration>()
-        .DefaultTelemetrySink.TelemetryProcessors.OfType<ExtendedSamplingTelemetryProcessor>().Any();
+    private static IEnumerable<string> Samplers(TestServer server) => server.Resolve<TelemetryConfiguration>()
+        .DefaultTelemetrySink.TelemetryProcessors.Select(p => p.GetType().Name).Where(name => name.Contains("Sampling"));
 
     [Fact]
     public async Task SamplingSettingsAddTheProcessorAtStart()
@@ -22,11 +22,11 @@ public class AppInsightsTests
         await using (var server = TestServer.Start("--AppInsightsSampling:Percentage", "50",
                          "--AppInsightsSampling:ExcludedCategories:0", "Oblatix", "--AppInsightsSampling:ExcludedMinSeverityLevel", "Warning"))
         {
-            Assert.True(HasSamplingProcessor(server));
+            Assert.Equal(["ExtendedSamplingTelemetryProcessor", "SamplingTelemetryProcessor"], Samplers(server));
         }
         await using (var server = TestServer.Start())
         {
-            Assert.False(HasSamplingProcessor(server));
+            Assert.Empty(Samplers(server));
         }
     }
 
