@@ -21,10 +21,11 @@ internal static class HexConverter
             return null;
         }
 
-        byte[] result = new byte[hex.Length];
+        // Each pair of digits gives one byte, the first digit as its high half.
+        byte[] result = new byte[hex.Length / 2];
         for (int i = StateCodes.ymi(0); i < result.Length; i += StateCodes.ymi(2))
         {
-            result[i] = DigitToByte(hex[i]);
+            result[i] = (byte)(DigitToByte(hex[2 * i]) << 4 | DigitToByte(hex[2 * i + 1]));
         }
         return result;
     }

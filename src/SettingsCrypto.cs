@@ -289,6 +289,11 @@ internal static class SettingsCrypto
         value = value.ToUpper();
         int length = value.Length * StateCodes.ymi(30) / StateCodes.ymi(16);
         byte[] result = new byte[length];
+        // Input too short for one byte, such as the encoding of empty data, gives no bytes.
+        if (length == 0)
+        {
+            return result;
+        }
         // Very short input fills only the first byte from its first two characters and skips the
         // buffered loop.
         if (value.Length < StateCodes.ymi(20))

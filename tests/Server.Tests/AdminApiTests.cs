@@ -72,7 +72,8 @@ public class AdminApiTests
         await Users.CreateUnlockedAsync(server, "bob@example.com");
         foreach (var method in new[] { HttpMethod.Get, HttpMethod.Post })
             Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(server, method, "ui-api/screenshotsSettings", "bob@example.com")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(server, HttpMethod.Get, "ui-api/setup", "bob@example.com")).StatusCode);
+        foreach (var (method, path) in new[] { (HttpMethod.Get, "ui-api/setup"), (HttpMethod.Post, "ui-api/setup"), (HttpMethod.Get, "ui-api/setup/checkUser?clientUsername=" + Admin) })
+            Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(server, method, path, "bob@example.com")).StatusCode);
     }
 
     [Fact]

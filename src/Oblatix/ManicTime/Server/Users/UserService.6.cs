@@ -17,13 +17,11 @@ public partial class UserService: IUserService
 {
     public async Task<bool> IsInInitialSetupStageAsync(CancellationToken cancellationToken)
     {
-        var license = _licenseReader.ReadSafe();
-
         var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken)
             .ConfigureAwait(false);
-        // With no readable licence the limit falls back to 1, so an empty server counts as in
-        // setup and one active user ends it; archived users are excluded from the count.
-        return users.Length < (license?.ActiveUsers ?? 1);
+        // Only a server with no active user is in setup, whatever the licence allows; archived users
+        // are excluded from the count.
+        return users.Length == 0;
     }
 
     public async Task<ServerUser[]> GetOrCreateUsersAsync(

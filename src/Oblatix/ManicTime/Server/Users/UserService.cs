@@ -158,8 +158,8 @@ public partial class UserService : IUserService
 				}
 
 				// The new name is the bare SamAccountName of the local match. A user matched only
-				// as a domain user gets an empty string.
-				user.Username = matchingWinServerUser?.SamAccountName ?? "";
+				// as a domain user keeps its name.
+				user.Username = matchingWinServerUser?.SamAccountName ?? username;
 				await _userDatabase.UpdateAsync(user, cancellationToken);
 			}
 		}

@@ -125,7 +125,7 @@ public class WindowsUserFinder(IConfiguration configuration) : IWindowsUserFinde
       try
       {
          using var context = new PrincipalContext(contextType);
-         var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
+         using var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
          if (userPrincipal is not null)
          {
             // DisplayName can be null, in which case the next context is tried.
