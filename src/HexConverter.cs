@@ -10,8 +10,8 @@ internal static class HexConverter
     /// </summary>
     private static readonly Dictionary<char, byte> DigitValues =
         ResourceStrings.ymc(13528)
-            .Select((digit, index) => new CharByteEntry<char, byte>(digit, (byte)index))
-            .ToDictionary(entry => entry.Char, entry => entry.Value);
+            .Select((digit, index) => new KeyValuePair<char, byte>(digit, (byte)index))
+            .ToDictionary(entry => entry.Key, entry => entry.Value);
 
     public static byte[] HexToBytes(string hex)
     {
