@@ -188,8 +188,7 @@ internal static class SettingsCrypto
                     }
                 }
             }
-            string text2 = ResourceStrings.ymc(12519);
-            throw new InvalidOperationException(string.Format(text2, reader.Name));
+            throw new InvalidOperationException(string.Format(ResourceStrings.ymc(12519), reader.Name));
         }
         // Parameters are imported only after the closing element is consumed. A malformed document
         // therefore throws before the provider's key changes.
@@ -222,7 +221,7 @@ internal static class SettingsCrypto
         {
             throw new FormatException(ResourceStrings.ymc(12551));
         }
-        byte[] array = new byte[Identity(text.Length / StateCodes.ymi(18))];
+        byte[] array = new byte[text.Length / StateCodes.ymi(18)];
         int position = StateCodes.ymi(0);
         for (int index = StateCodes.ymi(0); position < text.Length; index += StateCodes.ymi(2))
         {
@@ -345,18 +344,18 @@ internal static class SettingsCrypto
     /// </summary>
     public static RSACryptoServiceProvider CreateRsaProvider()
     {
-        RSACryptoServiceProvider rSACryptoServiceProvider = null;
+        RSACryptoServiceProvider rsa = null;
         if (!PreferCspProvider)
         {
             try
             {
-                rSACryptoServiceProvider = new RSACryptoServiceProvider(StateCodes.ymi(34));
+                rsa = new RSACryptoServiceProvider(StateCodes.ymi(34));
             }
             catch
             {
             }
         }
-        if (rSACryptoServiceProvider == null)
+        if (rsa == null)
         {
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
@@ -364,9 +363,9 @@ internal static class SettingsCrypto
             }
             CspParameters parameters = new CspParameters();
             parameters.Flags = (CspProviderFlags)StateCodes.ymi(2);
-            rSACryptoServiceProvider = new RSACryptoServiceProvider(StateCodes.ymi(34), parameters);
+            rsa = new RSACryptoServiceProvider(StateCodes.ymi(34), parameters);
         }
-        return rSACryptoServiceProvider;
+        return rsa;
     }
     /// <summary>
     /// The hash is SHA-1 and the OID argument is null. VerifySha1Signature must hash the same way,
@@ -374,14 +373,14 @@ internal static class SettingsCrypto
     /// </summary>
     public static byte[] SignSha1Hash(RSACryptoServiceProvider rsa, byte[] data)
     {
-        SHA1 sHA = SHA1.Create();
-        byte[] rgbHash = sHA.ComputeHash(data);
+        SHA1 sha1 = SHA1.Create();
+        byte[] rgbHash = sha1.ComputeHash(data);
         return rsa.SignHash(rgbHash, null);
     }
     public static bool VerifySha1Signature(RSACryptoServiceProvider rsa, byte[] data, byte[] signature)
     {
-        SHA1 sHA = SHA1.Create();
-        byte[] rgbHash = sHA.ComputeHash(data);
+        SHA1 sha1 = SHA1.Create();
+        byte[] rgbHash = sha1.ComputeHash(data);
         return rsa.VerifyHash(rgbHash, null, signature);
     }
     /// <summary>
@@ -450,8 +449,8 @@ internal static class SettingsCrypto
         Hashtable hashtable = new Hashtable();
         using (MemoryStream stream = new MemoryStream(data))
         {
-            using CryptoStream stream2 = new CryptoStream(stream, algorithm.CreateDecryptor(), (CryptoStreamMode)StateCodes.ymi(0));
-            using XmlTextReader xmlTextReader = new XmlTextReader(stream2, (XmlNodeType)StateCodes.ymi(2), null);
+            using CryptoStream cryptoStream = new CryptoStream(stream, algorithm.CreateDecryptor(), (CryptoStreamMode)StateCodes.ymi(0));
+            using XmlTextReader xmlTextReader = new XmlTextReader(cryptoStream, (XmlNodeType)StateCodes.ymi(2), null);
             // DTDs are prohibited, so decrypted content cannot pull in entity definitions.
             xmlTextReader.DtdProcessing = DtdProcessing.Prohibit;
             xmlTextReader.ReadStartElement(ResourceStrings.ymc(14257));
@@ -576,10 +575,6 @@ internal static class SettingsCrypto
             }
         }
         return text;
-    }
-    internal static int Identity(int value)
-    {
-        return value;
     }
     /// <summary>
     /// The same reference, including both null, counts as equal. A single null does not. Comparison
