@@ -164,13 +164,13 @@ namespace Oblatix.ManicTime.Server.Users
             // Only the single permission check needs the full user list, so annual leaves and
             // assignments are passed empty here; any operation that depends on them is judged
             // without that data, unlike in GetAllowedOperationsAsync.
-            var uao = new UsersAllowedOperationsBuilder(currentUserId, groupLoader, teams, new AnnualLeave[] { }, new Assignment[] { });
+            var usersOperationBuilder = new UsersAllowedOperationsBuilder(currentUserId, groupLoader, teams, new AnnualLeave[] { }, new Assignment[] { });
 
             // Users are loaded before asking for operations so the builder can relate the target
             // user to everyone else.
-            uao.LoadUsers(allUsers);
+            usersOperationBuilder.LoadUsers(allUsers);
 
-            var operations = uao.GetAllowedOperations(user);
+            var operations = usersOperationBuilder.GetAllowedOperations(user);
 
             return operations.Contains(serverUserOperation);
         }

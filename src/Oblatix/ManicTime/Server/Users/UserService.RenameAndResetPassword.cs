@@ -74,12 +74,12 @@ public partial class UserService : IUserService
             throw new ArgumentException("ResetPassword arguments are missing.");
         }
 
-        var aboutUsers = await _userDatabase.GetAsync(
+        var users = await _userDatabase.GetAsync(
                 UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
             .ConfigureAwait(false);
 
         // Throws if more than one user has this type and key; null if none.
-        ServerUser user = aboutUsers.SingleOrDefault();
+        ServerUser user = users.SingleOrDefault();
 
         // A user without a stored reset secret can never be reset here. A mismatch or an unknown
         // user returns null instead of throwing.
@@ -114,11 +114,11 @@ public partial class UserService : IUserService
             throw new ArgumentException("ResetPasswordHard arguments are missing.");
         }
 
-        var aboutUsers = await _userDatabase.GetAsync(
+        var users = await _userDatabase.GetAsync(
                 UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
             .ConfigureAwait(false);
 
-        ServerUser user = aboutUsers.SingleOrDefault();
+        ServerUser user = users.SingleOrDefault();
 
         if (user != null)
         {

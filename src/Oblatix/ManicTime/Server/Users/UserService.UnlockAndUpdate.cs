@@ -43,16 +43,16 @@ public partial class UserService : IUserService
             UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey),
             CancellationToken.None).ConfigureAwait(false);
 
-        var su = users.SingleOrDefault();
+        var serverUser = users.SingleOrDefault();
 
         // No match, or a user with no lock secret (not locked), yields null, so an unlock cannot
         // be replayed once the secret is cleared.
-        if (su == null || su.LockSecret == null) return null;
+        if (serverUser == null || serverUser.LockSecret == null) return null;
 
         // The caller sends the hashed form of the lock secret, so the stored plain secret is
         // hashed here before comparing. A mismatch returns null rather than throwing, which keeps
         // it indistinguishable from an unknown user.
-        if (LockSecretHasher.HashLockSecret(su.LockSecret) != u.LockSecret) return null;
+        if (LockSecretHasher.HashLockSecret(serverUser.LockSecret) != u.LockSecret) return null;
 
         var hash = _passwordHasher.HashPassword(u.Password);
         // Token and cookie secret arrive Base64-encoded and are decoded before being stored with
@@ -60,9 +60,9 @@ public partial class UserService : IUserService
         var token = LockSecretHasher.GetStringFromBase64(u.Token);
         var cookieSecret = LockSecretHasher.GetStringFromBase64(u.CookieSecret);
 
-        var user2 = su.Unlock(hash, token, cookieSecret);
+        var unlockedUser = serverUser.Unlock(hash, token, cookieSecret);
 
-        return await _userDatabase.SaveAsync(user2, cancellationToken).ConfigureAwait(false);
+        return await _userDatabase.SaveAsync(unlockedUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task SetMailErrorAsync(int userId, string? mailError,
