@@ -57,14 +57,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-       
-
-        #region Remove all references
-
-        #endregion
-
-
-
         public IUserSource CreateUserSource(string username, string displayName = null, string password = null, string token = null, string cookieSecret = null, string lockSecret = null,  string passwordResetSecret = null)
         {
             return new ManicTimeUser(username, displayName, password, token, cookieSecret, lockSecret, passwordResetSecret);
@@ -81,8 +73,6 @@ namespace Oblatix.ManicTime.Server.Users
             // The cached count is refreshed after the deletions so later license checks see the
             // change.
             await _licenseCountCacheUpdater.UpdateUsersCountAsync(cancellationToken);
-
-           
 
             return serverUser;
         }
@@ -130,7 +120,6 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)
         {
-            
             // Teams, assignments and annual leaves are read once for the whole batch, so the cost
             // does not grow with the number of users asked about.
             var groupLoader = GroupOperationLoader.Create(_groupFilter, _groupOperationsReader);
@@ -154,8 +143,6 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId, ServerUserOperation serverUserOperation, CancellationToken cancellationToken = default)
         {
-            
-
             var groupLoader = GroupOperationLoader.Create(_groupFilter, _groupOperationsReader);
             var teams = await _teamDatabase.ReadAsync(cancellationToken).ToListAsync(cancellationToken);
 

@@ -4,10 +4,6 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
 
-public partial class UserService : IUserService
-{
-}
-
 public static class UserServiceExtensions
 {
    public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService,
